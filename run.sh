@@ -1,0 +1,41 @@
+#!/usr/bin/env bash
+# Installs what is missing, starts MariaDB and the SQL Server stand-in, loads the schemas, builds,
+# then runs the tests (bash run.sh test) or the program (bash run.sh).
+set -euo pipefail
+cd "$(dirname "$0")"
+
+packages="mono-devel libmono-system-windows-forms4.0-cil libmono-system-data4.0-cil libgdiplus mariadb-server xvfb xauth"
+if ! dpkg -s $packages > /dev/null 2>&1; then
+    apt-get update
+    DEBIAN_FRONTEND=noninteractive apt-get install -y $packages
+fi
+
+if ! mysqladmin ping > /dev/null 2>&1; then
+    service mariadb start
+fi
+
+# The program's databases (src/config.json) and the tests' (tests/config.json).
+mysql -e "CREATE USER IF NOT EXISTS 'pooling'@'%' IDENTIFIED BY 'pooling'"
+for pair in pooling:mysql scada:sqlserver pooling_test:mysql scada_test:sqlserver; do
+    db=${pair%%:*}
+    mysql -e "CREATE DATABASE IF NOT EXISTS $db; GRANT ALL ON $db.* TO 'pooling'@'%'"
+    if [ -z "$(mysql -N -e 'SHOW TABLES' "$db")" ]; then
+        mysql "$db" < "src/Sql/${pair#*:}.sql"
+    fi
+done
+
+# Logger writes ScadaLog.txt to the desktop folder.
+mkdir -p "${XDG_DESKTOP_DIR:-$HOME/Desktop}"
+
+dotnet build src
+
+if [ "${1:-}" = "test" ]; then
+    dotnet test tests
+else
+    cd src/bin/Debug/net48
+    if [ -n "${DISPLAY:-}" ]; then
+        mono DataPoolingService.exe
+    else
+        xvfb-run -a mono DataPoolingService.exe
+    fi
+fi
