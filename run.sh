@@ -28,9 +28,17 @@ done
 mkdir -p "${XDG_DESKTOP_DIR:-$HOME/Desktop}"
 
 dotnet build src
+dotnet build stubs/SqlServerStandIn
+
+# The SQL Server stand-in (stubs/SqlServerStandIn) on 127.0.0.1,1433, in front of MariaDB.
+listening() { (exec 3<> /dev/tcp/127.0.0.1/1433) 2> /dev/null; }
+if ! listening; then
+    nohup mono stubs/SqlServerStandIn/bin/Debug/net48/SqlServerStandIn.exe > stubs/SqlServerStandIn/bin/stand-in.log 2>&1 &
+    for i in $(seq 30); do listening && break; sleep 1; done
+fi
 
 if [ "${1:-}" = "test" ]; then
-    dotnet test tests
+    if [ -n "${DISPLAY:-}" ]; then dotnet test tests; else xvfb-run -a dotnet test tests; fi
 else
     cd src/bin/Debug/net48
     if [ -n "${DISPLAY:-}" ]; then
