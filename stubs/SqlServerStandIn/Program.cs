@@ -256,10 +256,7 @@ namespace SqlServerStandIn
                     if (length == 2) return BitConverter.ToInt16(m, at);
                     if (length == 4) return BitConverter.ToInt32(m, at);
                     return BitConverter.ToInt64(m, at);
-                case 0x68: // bit
-                    return m[at] != 0;
-                case 0x6D: // float, real
-                    if (length == 4) return BitConverter.ToSingle(m, at);
+                case 0x6D: // float
                     return BitConverter.ToDouble(m, at);
                 case 0x6F: // datetime: days since 1900 and 1/300 seconds
                     return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(m, at))
