@@ -37,13 +37,11 @@ if ! listening; then
     for i in $(seq 30); do listening && break; sleep 1; done
 fi
 
+# Windows Forms needs an X display: a virtual one when there is none.
+display() { if [ -n "${DISPLAY:-}" ]; then "$@"; else xvfb-run -a "$@"; fi; }
 if [ "${1:-}" = "test" ]; then
-    if [ -n "${DISPLAY:-}" ]; then dotnet test tests; else xvfb-run -a dotnet test tests; fi
+    display dotnet test tests
 else
     cd src/bin/Debug/net48
-    if [ -n "${DISPLAY:-}" ]; then
-        mono DataPoolingService.exe
-    else
-        xvfb-run -a mono DataPoolingService.exe
-    fi
+    display mono DataPoolingService.exe
 fi

@@ -251,9 +251,8 @@ namespace SqlServerStandIn
             if (length == 0) return DBNull.Value;
             switch (type)
             {
-                case 0x26: // int, tinyint, smallint, bigint
+                case 0x26: // int, tinyint, bigint
                     if (length == 1) return m[at];
-                    if (length == 2) return BitConverter.ToInt16(m, at);
                     if (length == 4) return BitConverter.ToInt32(m, at);
                     return BitConverter.ToInt64(m, at);
                 case 0x6D: // float
@@ -362,13 +361,8 @@ namespace SqlServerStandIn
                 case TypeCode.Boolean: return new byte[] { 0x68, 1 };
                 case TypeCode.SByte:
                 case TypeCode.Byte: return new byte[] { 0x26, 1 };
-                case TypeCode.Int16: return new byte[] { 0x26, 2 };
-                case TypeCode.Int32:
-                case TypeCode.UInt16: return new byte[] { 0x26, 4 };
-                case TypeCode.Int64:
-                case TypeCode.UInt32:
-                case TypeCode.UInt64: return new byte[] { 0x26, 8 };
-                case TypeCode.Single:
+                case TypeCode.Int32: return new byte[] { 0x26, 4 };
+                case TypeCode.Int64: return new byte[] { 0x26, 8 };
                 case TypeCode.Double: return new byte[] { 0x6D, 8 };
                 case TypeCode.DateTime: return new byte[] { 0x6F, 8 };
             }
@@ -410,9 +404,8 @@ namespace SqlServerStandIn
             byte length = FixedType(code)[1];
             w.Write(length);
             if (code == TypeCode.Boolean) w.Write((bool)value);
-            else if (length == 8 && (code == TypeCode.Single || code == TypeCode.Double)) w.Write(Convert.ToDouble(value));
+            else if (code == TypeCode.Double) w.Write((double)value);
             else if (length == 1) w.Write(Convert.ToByte(value));
-            else if (length == 2) w.Write(Convert.ToInt16(value));
             else if (length == 4) w.Write(Convert.ToInt32(value));
             else w.Write(Convert.ToInt64(value));
         }
