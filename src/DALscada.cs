@@ -336,30 +336,30 @@ namespace DataPoolingService
             MySqlCommand = new MySqlCommand(query, ConnectionClass.MySqlConnection);
             MySqlDataAdapter MySqlDataAdapter = new MySqlDataAdapter();
             MySqlDataAdapter.SelectCommand = MySqlCommand;
-            // Fill appends into the shared dataTable field, which may still hold rows and columns
-            // from an earlier call on this instance.
+            // A fresh table, so rows left by the other jobs on this instance are not synchronized.
+            dataTable = new DataTable();
             MySqlDataAdapter.Fill(dataTable);
 
             ConnectionClass.CloseConnectionMysql();
         }
 
         /// <summary>
-        /// The DELETE runs outside the transaction. If an insert throws, disposing the uncommitted
-        /// transaction rolls back the inserts, but the table stays empty.
+        /// The DELETE and the inserts share one transaction. If an insert throws, disposing the
+        /// uncommitted transaction rolls both back, so the old meter list stays.
         /// </summary>
         private void SynchronizeWithSQLServer()
         {
             ConnectionClass.OpenConnection();  // Open SQL Server connection
 
-            // First, clear all records in SQL Server utility_sub_meter
-            using (SqlCommand deleteCommand = new SqlCommand("DELETE FROM utility_sub_meter", ConnectionClass.connection))
-            {
-                deleteCommand.ExecuteNonQuery();
-            }
-
-            // Start a transaction to insert new data
+            // Start a transaction to replace the data
             using (SqlTransaction transaction = ConnectionClass.connection.BeginTransaction())
             {
+                // First, clear all records in SQL Server utility_sub_meter
+                using (SqlCommand deleteCommand = new SqlCommand("DELETE FROM utility_sub_meter", ConnectionClass.connection, transaction))
+                {
+                    deleteCommand.ExecuteNonQuery();
+                }
+
                 // Query to insert new records into SQL Server utility_sub_meter
                 using (SqlCommand insertCommand = new SqlCommand(@"
             INSERT INTO utility_sub_meter 

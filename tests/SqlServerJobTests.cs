@@ -20,8 +20,13 @@ namespace DataPoolingService.Tests
             Db.MySql(insert, 8, "ELECTRICITY", 1, "UNIT", 3, 4, "E-8", "Hall", "admin", yesterday, 75.25m, "TAG8", "Main line", 0, "CONSUMPTION");
             Db.Sql("DELETE FROM utility_sub_meter");
             Db.Sql("INSERT INTO utility_sub_meter (meter_id, meter_number) VALUES (@p0, @p1)", 99, "OLD");
+            // An earlier job on the same instance leaves its own rows behind.
+            Db.MySql("DELETE FROM utility_sub_meter_reading");
+            Db.MySql("INSERT INTO utility_sub_meter_reading (meter_number, reading, reading_timestamp) VALUES (@p0, @p1, @p2), (@p0, @p3, @p4)", "S-7", 1.0, yesterday, 2.0, today);
+            var dal = new DALscada();
+            dal.InsertReadingDiff();
 
-            new DALscada().SyncUtilitySubMeterData();
+            dal.SyncUtilitySubMeterData();
 
             DataTable meters = Db.Sql("SELECT meter_id, meter_number, reading_method, install_capacity FROM utility_sub_meter ORDER BY meter_id");
             Assert.Equal(2, meters.Rows.Count);
