@@ -59,14 +59,15 @@ namespace DataPoolingService
                 }
                 else
                 {
-                    // An empty result is written to the desktop log; failures caught below are
-                    // not.
+                    // An empty result is written to the desktop log; failures caught below go to
+                    // the console.
                     Logger.NotFoundLog();
                 }
 
             }
             catch (Exception ex)
             {
+                Console.WriteLine("Error: " + ex.Message);
                 ConnectionClass.CloseConnection();
             }
 
@@ -125,81 +126,90 @@ namespace DataPoolingService
 
                 foreach (DataRow row in dt.Rows)
                 {
-                    meter_id = Convert.ToInt32(row["meter_id"]);
-
-                    meter_no = row["meter_number"].ToString();
-                    site_id = Convert.ToInt32(row["site_id"]);
-                    uom_id = Convert.ToInt32(row["uom_id"]);
-                    units = Convert.ToDouble(row["units"]);
-                    date = Convert.ToDateTime(row["date"]);
-
-                    //Formatting Date to yyyy-MM-dd HH:mm:ss 
-
-                    string formattedDate = date.ToString("yyyy-MM-dd HH:mm:ss");
-
-
-
-                    // A meter counts as done for the day if any MySQL reading shares its calendar
-                    // date, whatever the time. The @site_id parameter is bound but does not appear
-                    // in this query.
-                    string checkQuery = "SELECT COUNT(*) FROM utility_sub_meter_reading WHERE meter_id = @meter_id  AND DATE(reading_timestamp) = DATE(@date)";
-                    using (MySqlCommand checkCommand = new MySqlCommand(checkQuery, ConnectionClass.MySqlConnection))
+                    try
                     {
-                        checkCommand.Parameters.AddWithValue("@meter_id", meter_id);
-                        checkCommand.Parameters.AddWithValue("@site_id", site_id);
-                        checkCommand.Parameters.AddWithValue("@date", formattedDate);
+                        meter_id = Convert.ToInt32(row["meter_id"]);
 
-                        // Execute the query and check if the row exists
-                        int rowCount = Convert.ToInt32(checkCommand.ExecuteScalar());
+                        meter_no = row["meter_number"].ToString();
+                        site_id = Convert.ToInt32(row["site_id"]);
+                        uom_id = Convert.ToInt32(row["uom_id"]);
+                        units = Convert.ToDouble(row["units"]);
+                        date = Convert.ToDateTime(row["date"]);
 
-                        if (rowCount == 0)
+                        //Formatting Date to yyyy-MM-dd HH:mm:ss 
+
+                        string formattedDate = date.ToString("yyyy-MM-dd HH:mm:ss");
+
+
+
+                        // A meter counts as done for the day if any MySQL reading shares its calendar
+                        // date, whatever the time. The @site_id parameter is bound but does not appear
+                        // in this query.
+                        string checkQuery = "SELECT COUNT(*) FROM utility_sub_meter_reading WHERE meter_id = @meter_id  AND DATE(reading_timestamp) = DATE(@date)";
+                        using (MySqlCommand checkCommand = new MySqlCommand(checkQuery, ConnectionClass.MySqlConnection))
                         {
-                            // reading_method comes from utility_sub_meter through the join.
-                            reading_method = row["reading_method"].ToString();
+                            checkCommand.Parameters.AddWithValue("@meter_id", meter_id);
+                            checkCommand.Parameters.AddWithValue("@site_id", site_id);
+                            checkCommand.Parameters.AddWithValue("@date", formattedDate);
 
+                            // Execute the query and check if the row exists
+                            int rowCount = Convert.ToInt32(checkCommand.ExecuteScalar());
 
-                            string query;
-
-                            // Exact, case-sensitive match. CONSUMPTION values go to reading_diff;
-                            // every other method stores the value in reading.
-                            if (reading_method == "CONSUMPTION")
+                            if (rowCount == 0)
                             {
-                                query = "INSERT INTO utility_sub_meter_reading (meter_id, meter_number, site_id, uom_id, reading_diff, reading_timestamp) VALUES (@meter_id, @meter_no, @site_id, @uom_id, @units, @date)";
-                            }
-                            else
-                            {
-                                query = "INSERT INTO utility_sub_meter_reading (meter_id, meter_number, site_id, uom_id, reading, reading_timestamp) VALUES (@meter_id, @meter_no, @site_id, @uom_id, @units, @date)";
-                            }
+                                // reading_method comes from utility_sub_meter through the join.
+                                reading_method = row["reading_method"].ToString();
 
 
-                            using (MySqlCommand cmd = new MySqlCommand(query, ConnectionClass.MySqlConnection))
-                            {
-                                cmd.Parameters.AddWithValue("@meter_id", meter_id);
-                                cmd.Parameters.AddWithValue("@meter_no", meter_no);
-                                cmd.Parameters.AddWithValue("@site_id", site_id);
-                                cmd.Parameters.AddWithValue("@uom_id", uom_id);
-                                cmd.Parameters.AddWithValue("@units", units);
-                                cmd.Parameters.AddWithValue("@date", formattedDate);
+                                string query;
 
-
-                                int rowsAffected = cmd.ExecuteNonQuery();
-
-                                // Exactly one affected row is expected; anything else is logged as
-                                // a failure and the loop continues.
-                                if (rowsAffected == 1)
+                                // Exact, case-sensitive match. CONSUMPTION values go to reading_diff;
+                                // every other method stores the value in reading.
+                                if (reading_method == "CONSUMPTION")
                                 {
-                                    Logger.RowSuccessLog(meter_no, site_id, units);
+                                    query = "INSERT INTO utility_sub_meter_reading (meter_id, meter_number, site_id, uom_id, reading_diff, reading_timestamp) VALUES (@meter_id, @meter_no, @site_id, @uom_id, @units, @date)";
                                 }
                                 else
                                 {
-                                    Logger.RowFailedLog(meter_no, site_id, units);
+                                    query = "INSERT INTO utility_sub_meter_reading (meter_id, meter_number, site_id, uom_id, reading, reading_timestamp) VALUES (@meter_id, @meter_no, @site_id, @uom_id, @units, @date)";
+                                }
+
+
+                                using (MySqlCommand cmd = new MySqlCommand(query, ConnectionClass.MySqlConnection))
+                                {
+                                    cmd.Parameters.AddWithValue("@meter_id", meter_id);
+                                    cmd.Parameters.AddWithValue("@meter_no", meter_no);
+                                    cmd.Parameters.AddWithValue("@site_id", site_id);
+                                    cmd.Parameters.AddWithValue("@uom_id", uom_id);
+                                    cmd.Parameters.AddWithValue("@units", units);
+                                    cmd.Parameters.AddWithValue("@date", formattedDate);
+
+
+                                    int rowsAffected = cmd.ExecuteNonQuery();
+
+                                    // Exactly one affected row is expected; anything else is logged as
+                                    // a failure and the loop continues.
+                                    if (rowsAffected == 1)
+                                    {
+                                        Logger.RowSuccessLog(meter_no, site_id, units);
+                                    }
+                                    else
+                                    {
+                                        Logger.RowFailedLog(meter_no, site_id, units);
+                                    }
                                 }
                             }
+                            else
+                            {
+                                Logger.RowAlreadyExistsLog(meter_no, site_id, units);
+                            }
                         }
-                        else
-                        {
-                            Logger.RowAlreadyExistsLog(meter_no, site_id, units);
-                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        // A row that can't be read or inserted is logged as a failure under its
+                        // meter number, and the loop continues.
+                        Logger.RowFailedLog(meter_no, site_id, units);
                     }
                 }
 
@@ -208,8 +218,8 @@ namespace DataPoolingService
             }
             catch (Exception ex)
             {
-                // On an exception EndLogEvent is not written, so the log shows a start without an
-                // end, and the rows inserted so far stay in MySQL.
+                // On an exception outside the row loop EndLogEvent is not written, so the log shows
+                // a start without an end.
                 ConnectionClass.CloseConnectionMysql();
             }
 

@@ -38,9 +38,12 @@ namespace DataPoolingService.Tests
         {
             Db.MySql("DELETE FROM utility_sub_meter_reading");
             Db.Sql("DELETE FROM utility_sub_meter; DELETE FROM utility_sub_meter_reading");
+            Db.Sql("INSERT INTO utility_sub_meter (meter_id, meter_number, reading_method) VALUES (@p0, @p1, @p2)", 0, "N-0", "READING");
             Db.Sql("INSERT INTO utility_sub_meter (meter_id, meter_number, reading_method) VALUES (@p0, @p1, @p2)", 1, "C-1", "CONSUMPTION");
             Db.Sql("INSERT INTO utility_sub_meter (meter_id, meter_number, reading_method) VALUES (@p0, @p1, @p2)", 2, "R-2", "READING");
             string insert = "INSERT INTO utility_sub_meter_reading (meter_id, meter_number, site_id, uom_id, units, date) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)";
+            // A meter that sent no value today comes first.
+            Db.Sql(insert, 0, "N-0", 3, 4, DBNull.Value, today);
             Db.Sql(insert, 1, "C-1", 3, 4, 12.5, today);
             Db.Sql(insert, 2, "R-2", 3, 4, 340.25, today);
             Db.Sql(insert, 2, "R-2", 3, 4, 330.0, yesterday);
@@ -61,6 +64,7 @@ namespace DataPoolingService.Tests
             string written = Db.LogSince(log);
             Assert.Contains("Row inserted successfully - Meter No: C-1, Site ID: 3", written);
             Assert.Contains("Row inserted successfully - Meter No: R-2, Site ID: 3", written);
+            Assert.Contains("Row insertion failed - Meter No: N-0", written);
 
             log = Db.LogLength();
             new DALscada().GetAndInsertData();
