@@ -64,7 +64,8 @@ namespace DataPoolingService
             }
             catch (Exception ex)
             {
-                // Any exception ends the run without a message or log entry.
+                // Any exception ends the run with a message on the console.
+                Console.WriteLine("Error: " + ex.Message);
                 ConnectionClass.CloseConnection();
             }
 
@@ -104,8 +105,8 @@ namespace DataPoolingService
             {
                 // Handle any exceptions that may occur
                 Console.WriteLine("Error: " + ex.Message);
-                // A failed check counts as "no data", which leads on to inserting.
-                return false;
+                // A failed check ends the run, so today's rows are not inserted on a guess.
+                throw;
             }
             finally
             {
@@ -120,38 +121,45 @@ namespace DataPoolingService
             {
                 ConnectionClass.OpenConnectionMysql();
 
-                foreach (DataRow row in dt.Rows)
+                // One transaction for the day's rows: a failure leaves none of them behind.
+                using (MySqlTransaction transaction = ConnectionClass.MySqlConnection.BeginTransaction())
                 {
-                    machine_id = Convert.ToInt32(row["machine_id"]);
-                    hrs = Convert.ToDouble(row["hrs"]);
-                    count = Convert.ToInt32(row["count"]);
-                    efficiency = Convert.ToDouble(row["efficiency"]);
-                    date = Convert.ToDateTime(row["reading_timestamp"]);
-                    // Sent as text in a form MySQL parses as DATETIME; fractional seconds are
-                    // dropped.
-                    string formattedDate = date.ToString("yyyy-MM-dd HH:mm:ss");
-
-                    string query = "INSERT INTO machine_production (machine_id, hrs, count, efficiency, reading_timestamp) VALUES (@machine_id, @hrs, @count, @efficiency, @date)";
-
-                    using (MySqlCommand cmd = new MySqlCommand(query, ConnectionClass.MySqlConnection))
+                    foreach (DataRow row in dt.Rows)
                     {
-                        cmd.Parameters.AddWithValue("@machine_id", machine_id);
-                        cmd.Parameters.AddWithValue("@hrs", hrs);
-                        cmd.Parameters.AddWithValue("@count", count);
-                        cmd.Parameters.AddWithValue("@efficiency", efficiency);
-                        cmd.Parameters.AddWithValue("@date", formattedDate);
+                        machine_id = Convert.ToInt32(row["machine_id"]);
+                        hrs = Convert.ToDouble(row["hrs"]);
+                        count = Convert.ToInt32(row["count"]);
+                        efficiency = Convert.ToDouble(row["efficiency"]);
+                        date = Convert.ToDateTime(row["reading_timestamp"]);
+                        // Sent as text in a form MySQL parses as DATETIME; fractional seconds are
+                        // dropped.
+                        string formattedDate = date.ToString("yyyy-MM-dd HH:mm:ss");
 
-                        // Execute the query
-                        cmd.ExecuteNonQuery();
+                        string query = "INSERT INTO machine_production (machine_id, hrs, count, efficiency, reading_timestamp) VALUES (@machine_id, @hrs, @count, @efficiency, @date)";
+
+                        using (MySqlCommand cmd = new MySqlCommand(query, ConnectionClass.MySqlConnection, transaction))
+                        {
+                            cmd.Parameters.AddWithValue("@machine_id", machine_id);
+                            cmd.Parameters.AddWithValue("@hrs", hrs);
+                            cmd.Parameters.AddWithValue("@count", count);
+                            cmd.Parameters.AddWithValue("@efficiency", efficiency);
+                            cmd.Parameters.AddWithValue("@date", formattedDate);
+
+                            // Execute the query
+                            cmd.ExecuteNonQuery();
+                        }
                     }
+
+                    transaction.Commit();
                 }
 
                 ConnectionClass.CloseConnectionMysql();
             }
             catch (Exception ex)
             {
-                // A failure mid-loop leaves the earlier rows inserted, since no transaction wraps
-                // the loop.
+                // A failure mid-loop rolls back the earlier rows, so a later run copies the day
+                // whole.
+                Console.WriteLine("Error: " + ex.Message);
                 ConnectionClass.CloseConnectionMysql();
             }
         }

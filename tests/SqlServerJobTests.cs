@@ -107,6 +107,13 @@ namespace DataPoolingService.Tests
             new DALmachine().executeProcess();
 
             Assert.Single(Db.MySql("SELECT * FROM machine_production").Rows);
+
+            // A row that fails after others were inserted leaves none of today's rows in MySQL.
+            Db.MySql("DELETE FROM machine_production");
+            Db.Sql("INSERT INTO machine_production (machine_id, hrs, count, reading_timestamp) VALUES (@p0, @p1, @p2, @p3)", 4, 5.0, 50, today);
+            new DALmachine().executeProcess();
+
+            Assert.Empty(Db.MySql("SELECT * FROM machine_production").Rows);
         }
     }
 }
