@@ -1,9 +1,6 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
-using System.Linq;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 using MySql.Data.MySqlClient;
 
 namespace DataPoolingService

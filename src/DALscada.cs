@@ -2,8 +2,6 @@ using MySql.Data.MySqlClient;
 using System;
 using System.Data;
 using System.Data.SqlClient;
-using System.Linq;
-using System.Windows.Forms;
 
 namespace DataPoolingService
 {
