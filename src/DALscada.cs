@@ -229,9 +229,7 @@ namespace DataPoolingService
         /// </summary>
         private string GetDate()
         {
-            DateTime currentDate = DateTime.Now;
-            string date = currentDate.ToString("yyyy-MM-dd HH:mm:ss");
-            return date;
+            return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
         }
 
